@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace EasyCrop;
+
+public partial class App : Application {
+}

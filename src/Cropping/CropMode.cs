@@ -1,0 +1,24 @@
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+
+namespace EasyCrop.Cropping
+{
+    public enum CropMode
+    {
+        Rectangle,
+        /// <summary>
+        /// OddShape is a free-form region rather than an axis-aligned box.
+        /// </summary>
+        OddShape
+    }
+
+    public enum OutsideFill
+    {
+        /// <summary>
+        /// Color used where the cropped output falls outside the chosen shape.
+        /// </summary>
+        Black,
+        White,
+        Transparent
+    }
+}
