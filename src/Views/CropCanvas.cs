@@ -364,7 +364,7 @@ public sealed class CropCanvas : FrameworkElement
                     if (token.IsCancellationRequested) return;
                     // The preview is warped at output size 1200, smaller than the full cut, to
                     // keep it fast.
-                    using var warped = StretchWarp.Warp(clone, poly, outputSize: 1200);
+                    using var warped = StretchWarp.Warp(clone, poly, maxEdge: 1200);
                     var bmp = BitmapConvert.ToBitmap(warped);
                     Dispatcher.Invoke(() =>
                     {
