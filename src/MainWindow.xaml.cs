@@ -66,6 +66,7 @@ public partial class MainWindow : Window {
     private void Mode_Changed(object sender, RoutedEventArgs e) {
         if (_suppressUi || _session is null) return;
         _session.Mode = CurrentMode();
+        _session.CornerCount = CurrentCornerCount();
         StretchBox.IsEnabled = _session.Mode == CropMode.Rectangle;
         if (_session.Mode != CropMode.Rectangle) {
             // Suppressed so that Stretch_Changed does not run for this programmatic uncheck.
