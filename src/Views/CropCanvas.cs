@@ -362,8 +362,8 @@ public sealed class CropCanvas : FrameworkElement
                 using (clone)
                 {
                     if (token.IsCancellationRequested) return;
-                    // The preview is warped at output size 1200, smaller than the full cut, to
-                    // keep it fast.
+                    // The preview is warped with its longest edge capped at 1200, smaller than the
+                    // full cut, to keep it fast.
                     using var warped = StretchWarp.Warp(clone, poly, maxEdge: 1200);
                     var bmp = BitmapConvert.ToBitmap(warped);
                     Dispatcher.Invoke(() =>
