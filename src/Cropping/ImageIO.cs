@@ -92,9 +92,6 @@ public static class ImageIO
         });
     }
 
-    /// <summary>
-    /// .gif is counted as alpha-capable but has no encoder here, so saving to it throws.
-    /// </summary>
     private static IImageEncoder EncoderFor(string path) => Path.GetExtension(path).ToLowerInvariant() switch
     {
         ".jpg" or ".jpeg" => new JpegEncoder { Quality = 95 },
@@ -102,6 +99,7 @@ public static class ImageIO
         ".tif" or ".tiff" => new TiffEncoder(),
         ".webp" => new WebpEncoder { FileFormat = WebpFileFormatType.Lossy },
         ".bmp" => new BmpEncoder(),
+        ".gif" => new GifEncoder(),
         _ => throw new InvalidOperationException("Unsupported save format '" + Path.GetExtension(path) + "'.")
     };
 }

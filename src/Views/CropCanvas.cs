@@ -28,6 +28,7 @@ public sealed class CropCanvas : FrameworkElement
     private bool _panning;
     private WriteableBitmap? _workingBitmap;          // display source for the base image
     private WriteableBitmap? _previewBitmap;          // stretch-warped preview (async)
+    private Polygon? _previewPolygon;                 // source corners the preview was warped from
     private DispatcherTimer? _previewTimer;
     private CancellationTokenSource? _previewCts;
     private int _previewVersion;
@@ -40,6 +41,7 @@ public sealed class CropCanvas : FrameworkElement
             // Changing the session refreshes the base bitmap and the stretch preview, so neither
             // keeps showing the previous image.
             _session = value;
+            _previewBitmap = null;
             ReloadWorkingBitmap();
             RequestPreview();
             InvalidateVisual();
@@ -255,7 +257,9 @@ public sealed class CropCanvas : FrameworkElement
         if (_session is null) return;
         if (_session.Stretch && _previewBitmap is not null)
         {
-            var p = PreviewToSource(imagePoint);
+            // The drag point is on the shown preview, so it maps back through the corners that
+            // preview was warped from, not the ones already moved since.
+            var p = PreviewToSource(imagePoint, _previewPolygon);
             _session.MoveCorner(index, p);
             return;
         }
@@ -282,11 +286,11 @@ public sealed class CropCanvas : FrameworkElement
         _session.MoveCorner(index, sourcePoint);
     }
 
-    private PointD PreviewToSource(PointD dest)
+    private PointD PreviewToSource(PointD dest, Polygon? warpedFrom = null)
     {
         if (_session is null || _previewBitmap is null) return dest;
         int w = _previewBitmap.PixelWidth, h = _previewBitmap.PixelHeight;
-        var src = _session.CurrentPolygon();
+        var src = warpedFrom ?? _session.CurrentPolygon();
         // Only a four-corner source can map to the preview rectangle; any other count passes the
         // point through unchanged.
         if (src.Count != 4) return dest;
@@ -372,6 +376,7 @@ public sealed class CropCanvas : FrameworkElement
                         // do not race with newer requests.
                         if (token.IsCancellationRequested || version != _previewVersion) return;
                         _previewBitmap = bmp;
+                        _previewPolygon = poly;
                         InvalidateVisual();
                     });
                 }

@@ -167,6 +167,16 @@ public class JobTests : IDisposable
         using (var png = Image.Load<Rgba32>(PathOf("photo_2.png")))
             Assert.Equal(0, png[8, 8].A);
 
+        using (var shape = CropSession.Start(Gradient(40, 40), PathOf("photo.gif"), 3, CropMode.OddShape))
+        using (var cut = shape.Complete())
+        {
+            ImageIO.Save(cut, original, PathOf("photo_2.gif"));
+            using var gif = Image.Load<Rgba32>(PathOf("photo_2.gif"));
+            for (int y = 0; y < cut.Height; y++)
+                for (int x = 0; x < cut.Width; x++)
+                    Assert.Equal(cut[x, y].A, gif[x, y].A);
+        }
+
         ImageIO.Save(clear.Clone(), original, PathOf("photo_2.jpg"));
         using var jpg = Image.Load<Rgba32>(PathOf("photo_2.jpg"));
         var p = jpg[8, 8];
