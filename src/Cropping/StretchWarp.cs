@@ -123,12 +123,12 @@ namespace EasyCrop.Cropping
                 for (int i = 0; i < 4; i++)
                 {
                     int sx = Math.Clamp(ix + i - 1, 0, width - 1);
-                    float wItem = wx[i] * wy[j];
+                    float weight = wx[i] * wy[j];
                     var px = pixels[row + sx];
-                    r += px.R * wItem;
-                    g += px.G * wItem;
-                    b += px.B * wItem;
-                    a += px.A * wItem;
+                    r += px.R * weight;
+                    g += px.G * weight;
+                    b += px.B * weight;
+                    a += px.A * weight;
                 }
             }
 

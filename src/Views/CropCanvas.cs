@@ -116,9 +116,9 @@ public sealed class CropCanvas : FrameworkElement
 
         for (int i = 0; i < pts.Count; i++)
         {
-            var pBottom = ImageToScreen(pts[i]);
+            var center = ImageToScreen(pts[i]);
             var fill = i == _session.SelectedCorner ? Brushes.Orange : Brushes.White;
-            dc.DrawRectangle(fill, new Pen(Brushes.Black, 1), HandleRect(pBottom));
+            dc.DrawRectangle(fill, new Pen(Brushes.Black, 1), HandleRect(center));
         }
         dc.Pop();
     }
@@ -275,14 +275,14 @@ public sealed class CropCanvas : FrameworkElement
         int w = _previewBitmap.PixelWidth, h = _previewBitmap.PixelHeight;
         // The selected corner's preview position, a bitmap corner, is offset by the step and then
         // mapped back to source space.
-        var current = index switch
+        var moved = index switch
         {
             0 => new PointD(dx, dy),
             1 => new PointD(w + dx, dy),
             2 => new PointD(w + dx, h + dy),
             _ => new PointD(dx, h + dy)
         };
-        var sourcePoint = PreviewToSource(current);
+        var sourcePoint = PreviewToSource(moved);
         _session.MoveCorner(index, sourcePoint);
     }
 
