@@ -38,7 +38,7 @@ namespace EasyCrop.Cropping
             // ImageSharp's rotation expands the canvas to the rotated bounds and leaves the
             // exterior transparent; FillTransparentBlack below then makes it opaque black.
             result.Mutate(c => c
-                .BackgroundColor(new Rgba32((byte)0, (byte)0, (byte)0, (byte)255))
+                .BackgroundColor(new Rgba32(0, 0, 0, 255))
                 .Rotate((float)degrees, KnownResamplers.Bicubic));
 
             // The fill also turns any fully transparent pixel the source already had into black,
@@ -96,7 +96,7 @@ namespace EasyCrop.Cropping
                     {
                         // Only alpha 0 is replaced; partly transparent edge pixels left by bicubic
                         // resampling keep their alpha.
-                        if (row[x].A == 0) row[x] = new Rgba32((byte)0, (byte)0, (byte)0, (byte)255);
+                        if (row[x].A == 0) row[x] = new Rgba32(0, 0, 0, 255);
                     }
                 }
             });

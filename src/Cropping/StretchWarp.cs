@@ -72,7 +72,7 @@ namespace EasyCrop.Cropping
             source.CopyPixelDataTo(srcPixels);
             var output = new Rgba32[outW * outH];
             int w = source.Width, h = source.Height;
-            var black = new Rgba32((byte)0, (byte)0, (byte)0, (byte)255);
+            var black = new Rgba32(0, 0, 0, 255);
             for (int y = 0; y < outH; y++)
             {
                 int row = y * outW;
