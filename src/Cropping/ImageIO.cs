@@ -20,7 +20,7 @@ public static class ImageIO
 
         try
         {
-            Image<Rgba32> image = SixLabors.ImageSharp.Image.Load<Rgba32>(path);
+            Image<Rgba32> image = Image.Load<Rgba32>(path);
             // AutoOrient applies the EXIF rotation, so crop coordinates match the image as the
             // user sees it.
             image.Mutate(x => x.AutoOrient());

@@ -1,10 +1,4 @@
 using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Formats.Bmp;
-using SixLabors.ImageSharp.Formats.Gif;
-using SixLabors.ImageSharp.Formats.Jpeg;
-using SixLabors.ImageSharp.Formats.Png;
-using SixLabors.ImageSharp.Formats.Tiff;
-using SixLabors.ImageSharp.Formats.Webp;
 using SixLabors.ImageSharp.PixelFormats;
 
 namespace EasyCrop.Cropping;
@@ -45,6 +39,6 @@ public static class OddShapeCrop
             }
         }
 
-        return SixLabors.ImageSharp.Image.LoadPixelData<Rgba32>(dstBuf, bounds.Width, bounds.Height);
+        return Image.LoadPixelData<Rgba32>(dstBuf, bounds.Width, bounds.Height);
     }
 }
