@@ -9,11 +9,11 @@ namespace EasyCrop.Cropping
         OddShape
     }
 
+    /// <summary>
+    /// Color used where the cropped output falls outside the chosen shape.
+    /// </summary>
     public enum OutsideFill
     {
-        /// <summary>
-        /// Color used where the cropped output falls outside the chosen shape.
-        /// </summary>
         Black,
         White,
         Transparent
